@@ -27,7 +27,7 @@ namespace UsbAirClient.Services
     /// </summary>
     public sealed class FirmwareUpdateService
     {
-        private const string ManifestUrl = "https://firmware.example/firmware/latest.json";
+        public string ManifestUrl { get; init; } = "https://firmware.example/firmware/latest.json";
         private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(5) };
         private readonly EsphomeOtaClient _ota = new();
 
