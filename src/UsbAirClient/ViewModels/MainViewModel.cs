@@ -184,6 +184,15 @@ public partial class MainViewModel : ObservableObject
         });
     }
 
+    /// <summary>A hub typed in by hand gets its card and is tracked like a discovered one.</summary>
+    public void AddServer(string address) => OnServerDiscovered(this, new UsbIpServer
+    {
+        Hostname = address,
+        IpAddress = address,
+        IsManual = true,
+        Status = ServerStatus.Discovering,
+    });
+
     private void OnServerUpdated(object? sender, ServerUpdateEventArgs e)
     {
         Application.Current?.Dispatcher.Invoke(() =>
