@@ -63,18 +63,17 @@ public sealed class TelemetryService : IDisposable
 
     public async Task FlushAsync()
     {
-        List<Dictionary<string, object?>> batch;
-        lock (_lock)
-        {
-            if (_pending.Count == 0) return;
-            batch = _pending;
-            _pending = new();
-        }
-
-        var lines = batch.Select(e => JsonSerializer.Serialize(e));
         await _fileLock.WaitAsync();
         try
         {
+            List<Dictionary<string, object?>> batch;
+            lock (_lock)
+            {
+                if (_pending.Count == 0) return;
+                batch = _pending;
+                _pending = new();
+            }
+            var lines = batch.Select(e => JsonSerializer.Serialize(e)).ToList();
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             await File.AppendAllLinesAsync(FilePath, lines);
         }

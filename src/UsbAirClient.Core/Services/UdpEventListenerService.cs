@@ -65,7 +65,7 @@ public sealed class UdpEventListenerService : IDisposable
             {
                 object? value = field.Value.ValueKind switch
                 {
-                    JsonValueKind.Number => field.Value.TryGetInt64(out var l) ? l : field.Value.GetDouble(),
+                    JsonValueKind.Number => field.Value.TryGetInt64(out var l) ? (object)l : field.Value.GetDouble(),
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     JsonValueKind.String => field.Value.GetString(),
@@ -82,7 +82,7 @@ public sealed class UdpEventListenerService : IDisposable
             evt.JobDurationSeconds = (int)Number(evt, "job_duration_s");
             return evt;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
         {
             return null;
         }

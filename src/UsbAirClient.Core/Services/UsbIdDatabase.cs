@@ -23,10 +23,14 @@ public class UsbIdDatabase
         ushort? vendor = null;
         foreach (var line in File.ReadLines(path))
         {
-            if (line.Length < 6 || line.StartsWith('#')) continue;
+            if (line.Length < 6 || line.StartsWith('#') || line.StartsWith("\t\t")) continue;
             bool isProduct = line[0] == '\t';
             var text = line.TrimStart('\t');
-            if (!ushort.TryParse(text.AsSpan(0, 4), NumberStyles.HexNumber, null, out var id)) continue;
+            if (!ushort.TryParse(text.AsSpan(0, 4), NumberStyles.AllowHexSpecifier, null, out var id))
+            {
+                if (!isProduct) vendor = null;
+                continue;
+            }
             var name = text[4..].Trim();
             if (!isProduct)
             {
