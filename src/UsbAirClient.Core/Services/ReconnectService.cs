@@ -75,18 +75,19 @@ public sealed class ReconnectService : IDisposable
 
     private async Task MonitorAsync(UsbIpServer server, CancellationToken ct)
     {
-        try
+        while (!ct.IsCancellationRequested)
         {
-            while (true)
+            try
             {
                 await PollAsync(server, ct);
                 await Task.Delay(PollInterval, ct);
             }
-        }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-        catch (Exception ex)
-        {
-            AppLog.Error($"[Reconnect] Monitoring of {KeyOf(server)} stopped", ex);
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+            catch (Exception ex)
+            {
+                AppLog.Error($"[Reconnect] Poll of {KeyOf(server)} failed", ex);
+                await Task.Delay(PollInterval, ct).ContinueWith(_ => { });
+            }
         }
     }
 
