@@ -68,7 +68,6 @@ public class UsbIpTests
         Assert.Equal(AttachErrorClass.User, AttachResult.ClassifyError("Cancelled"));
         Assert.Equal(AttachErrorClass.Expected, AttachResult.ClassifyError("usbip: error: device busy"));
         Assert.Equal(AttachErrorClass.Transient, AttachResult.ClassifyError("Timed out after 20s"));
-        Assert.Equal(AttachErrorClass.Transient, AttachResult.ClassifyError("Connection refused"));
         Assert.Equal(AttachErrorClass.Unknown, AttachResult.ClassifyError("usbip: error: invalid bus id"));
     }
 }

@@ -75,20 +75,19 @@ public sealed class ReconnectService : IDisposable
 
     private async Task MonitorAsync(UsbIpServer server, CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        try
         {
-            try
+            while (true)
             {
-                await PollAsync(server, ct);
+                try { await PollAsync(server, ct); }
+                catch (Exception ex) when (!ct.IsCancellationRequested)
+                {
+                    AppLog.Error($"[Reconnect] Poll of {KeyOf(server)} failed", ex);
+                }
                 await Task.Delay(PollInterval, ct);
             }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-            catch (Exception ex)
-            {
-                AppLog.Error($"[Reconnect] Poll of {KeyOf(server)} failed", ex);
-                await Task.Delay(PollInterval, ct).ContinueWith(_ => { });
-            }
         }
+        catch (OperationCanceledException) { }
     }
 
     private async Task PollAsync(UsbIpServer server, CancellationToken ct)
