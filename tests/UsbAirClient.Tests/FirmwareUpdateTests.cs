@@ -122,6 +122,19 @@ public class FirmwareUpdateTests
         Assert.Contains(message, ex.Message);
     }
 
+    [Fact]
+    public async Task OtaTimesOutWhenDeviceGoesSilent()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var ex = await Assert.ThrowsAsync<EsphomeOtaClient.OtaException>(() =>
+            new EsphomeOtaClient { ReadTimeout = TimeSpan.FromSeconds(1) }
+                .PushAsync("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port, Bin, null, new Progress<double>())
+                .WaitAsync(TimeSpan.FromSeconds(10)));
+        silent.Stop();
+        Assert.Contains("Timed out receiving version", ex.Message);
+    }
+
     [Theory]
     [InlineData("6.5.1-beta.1", "6.5.1", 0)]
     [InlineData("6.5.0", "6.5+build.3", 0)]

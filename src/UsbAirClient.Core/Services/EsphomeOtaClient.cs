@@ -48,6 +48,9 @@ namespace UsbAirClient.Services
 
         private static readonly byte[] MagicBytes = { 0x6C, 0x26, 0xF7, 0x5C, 0x45 };
 
+        /// <summary>How long the device may stay silent while an answer is awaited.</summary>
+        public TimeSpan ReadTimeout { get; init; } = TimeSpan.FromSeconds(30);
+
         /// <summary>Reports a 0.0–1.0 fraction while streaming firmware bytes.</summary>
         public async Task PushAsync(string host, int port, byte[] firmware, string? password,
             IProgress<double> progress, CancellationToken ct = default)
@@ -63,8 +66,9 @@ namespace UsbAirClient.Services
             {
                 throw new OtaException($"Timed out connecting to {host}:{port}. Is the device online?");
             }
-            catch (Exception ex) { throw new OtaException($"Could not connect to {host}:{port}: {ex.Message}"); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { throw new OtaException($"Could not connect to {host}:{port}: {ex.Message}"); }
             var stream = tcp.GetStream();
+            stream.ReadTimeout = (int)ReadTimeout.TotalMilliseconds;
             AppLog.Info("[OTA] Connected — beginning handshake");
 
             await SendAsync(stream, MagicBytes, ct);
@@ -207,10 +211,17 @@ namespace UsbAirClient.Services
         {
             byte[] buf = new byte[amount];
             int read = 0;
+            // Async reads ignore the socket's ReadTimeout, so it bounds them here.
+            using var readCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            readCts.CancelAfter(stream.ReadTimeout);
             while (read < amount)
             {
                 int n;
-                try { n = await stream.ReadAsync(buf.AsMemory(read, amount - read), ct); }
+                try { n = await stream.ReadAsync(buf.AsMemory(read, amount - read), readCts.Token); }
+                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                {
+                    throw new OtaException($"Timed out receiving {what}. The device stopped responding.");
+                }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     throw new OtaException($"Error receiving {what}: {ex.Message}");

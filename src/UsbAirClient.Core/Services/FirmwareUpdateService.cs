@@ -156,7 +156,7 @@ namespace UsbAirClient.Services
                 progress?.Report((UpdateStage.Done, 1));
                 return true;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 telemetry.TrackEvent("firmware_update_failed", new() { ["ip"] = deviceIp, ["to_version"] = manifest.Version ?? "", ["stage"] = "cancelled" });
                 progress?.Report((UpdateStage.Failed, 0));

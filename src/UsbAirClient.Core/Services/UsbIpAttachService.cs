@@ -132,7 +132,7 @@ public partial class UsbIpAttachService
                     string busIdKey;
                     lock (_trackLock)
                         busIdKey = _attachedDevices.FirstOrDefault(kv => kv.Value == port).Key
-                                   ?? _attachedDevices.Keys.FirstOrDefault() ?? "unknown";
+                                   ?? _attachedDevices.FirstOrDefault(kv => kv.Value < 0).Key ?? "unknown";
                     result[port] = busIdKey;
                     AppLog.Info($"[AttachSvc] Port {port} is in use (bus-id unknown, using tracked: {busIdKey})");
                 }
@@ -153,6 +153,7 @@ public partial class UsbIpAttachService
                                 string.Join(", ", _attachedDevices.Select(kv => $"{kv.Key}={kv.Value}")));
                     _attachedDevices.Clear();
                 }
+                _portToServer.Clear();
             }
             return result;
         }
@@ -243,8 +244,7 @@ public partial class UsbIpAttachService
             var result = new Dictionary<int, string>();
             foreach (var kv in _attachedDevices)
             {
-                var port = kv.Value >= 0 ? kv.Value : Math.Abs(kv.Key.GetHashCode()) % 1000;
-                result[port] = kv.Key;
+                if (kv.Value >= 0) result[kv.Value] = kv.Key;
             }
             return result;
         }
