@@ -148,8 +148,8 @@ public partial class App : Application
                 }
                 else if (output.Contains("STATE", StringComparison.OrdinalIgnoreCase))
                 {
-                    AppLog.Warn($"[DriverCheck] {svc} found but NOT running. Output: {output.Trim()}");
-                    return false;
+                    AppLog.Warn($"[DriverCheck] {svc} found but NOT running — trying next. Output: {output.Trim()}");
+                    continue;
                 }
                 else
                 {
@@ -161,7 +161,7 @@ public partial class App : Application
                 AppLog.Warn($"[DriverCheck] sc.exe query for {svc} threw: {ex.Message}");
             }
         }
-        AppLog.Warn("[DriverCheck] Neither usbip_vhci nor vhci_ux service found — driver not installed");
+        AppLog.Warn("[DriverCheck] Neither usbip_vhci nor vhci_ux service is running — driver not installed or stopped");
         return false;
     }
 }

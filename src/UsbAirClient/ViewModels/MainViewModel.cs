@@ -138,7 +138,9 @@ public partial class MainViewModel : ObservableObject
             if (result.UpdateAvailable && result.Manifest != null)
             {
                 var key = $"{ip}:{result.Manifest.Version}";
-                if (_promptedFwUpdates.Add(key))
+                bool isNew;
+                lock (_promptedFwUpdates) isNew = _promptedFwUpdates.Add(key);
+                if (isNew)
                 {
                     Application.Current?.Dispatcher.Invoke(() =>
                     {

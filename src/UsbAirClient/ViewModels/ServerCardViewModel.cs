@@ -75,7 +75,7 @@ namespace UsbAirClient.ViewModels
                     {
                         if (attachTask.IsCompleted) break;
                         await Task.Delay(1000);
-                        var localPorts = await _attachSvc.GetAttachedPortsAsync();
+                        var localPorts = await _attachSvc.GetAttachedPortsForServerAsync(target, default, new[] { _device });
                         if (localPorts.Count > 0)
                         {
                             var match = localPorts.FirstOrDefault(p => p.Value == _device.BusId);
@@ -129,7 +129,7 @@ namespace UsbAirClient.ViewModels
                         {
                             AppLog.Warn($"[Toggle] Attach exit non-zero: {result.ErrorMessage} — final port check...");
                             await Task.Delay(500);
-                            var ports = await _attachSvc.GetAttachedPortsAsync();
+                            var ports = await _attachSvc.GetAttachedPortsForServerAsync(target, default, new[] { _device });
                             if (ports.Count > 0)
                             {
                                 var match = ports.FirstOrDefault(p => p.Value == _device.BusId);
@@ -169,7 +169,7 @@ namespace UsbAirClient.ViewModels
                     int? port = _device.AttachedPort;
                     if (port == null)
                     {
-                        var local = await _attachSvc.GetAttachedPortsAsync();
+                        var local = await _attachSvc.GetAttachedPortsForServerAsync(Key, default, new[] { _device });
                         var match = local.FirstOrDefault(p => p.Value == _device.BusId);
                         if (match.Value != null) port = match.Key;
                         else if (local.Count > 0) port = local.Keys.First();
@@ -193,6 +193,7 @@ namespace UsbAirClient.ViewModels
             catch (Exception ex)
             {
                 StatusLabel = ex.Message;
+                if (attach) IsToggled = false;
                 AppLog.Error($"[Toggle] {_device?.BusId}: {ex.Message}");
                 
                 TelemetryService.Instance.TrackEvent("attach_failed", new Dictionary<string, object>
