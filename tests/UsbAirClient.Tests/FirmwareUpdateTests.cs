@@ -125,13 +125,12 @@ public class FirmwareUpdateTests
     [Fact]
     public async Task OtaTimesOutWhenDeviceGoesSilent()
     {
-        var silent = new TcpListener(IPAddress.Loopback, 0);
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
         var ex = await Assert.ThrowsAsync<EsphomeOtaClient.OtaException>(() =>
             new EsphomeOtaClient { ReadTimeout = TimeSpan.FromSeconds(1) }
                 .PushAsync("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port, Bin, null, new Progress<double>())
                 .WaitAsync(TimeSpan.FromSeconds(10)));
-        silent.Stop();
         Assert.Contains("Timed out receiving version", ex.Message);
     }
 
