@@ -60,12 +60,12 @@ public partial class App : Application
             TelemetryService.Instance.TrackEvent("driver_check_failed");
             try { TelemetryService.Instance.FlushAsync().Wait(TimeSpan.FromSeconds(3)); } catch { }
             // Look for bundled installer alongside the app
-            string usbipPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Tools", "usbip.exe");
+            string usbipPath = Path.Combine(AppContext.BaseDirectory, "Tools", "usbip.exe");
             // Also check repo Installer/drivers layout
-            if (!System.IO.File.Exists(usbipPath))
-                usbipPath = System.IO.Path.Combine(AppContext.BaseDirectory, "..", "Installer", "drivers", "usbip.exe");
-            string? installerPath = System.IO.File.Exists(usbipPath) ? usbipPath : null;
-            new UsbAirClient.DriverCheckDialog(installerPath).ShowDialog();
+            if (!File.Exists(usbipPath))
+                usbipPath = Path.Combine(AppContext.BaseDirectory, "..", "Installer", "drivers", "usbip.exe");
+            string? installerPath = File.Exists(usbipPath) ? usbipPath : null;
+            new DriverCheckDialog(installerPath).ShowDialog();
             Shutdown();
             return;
         }

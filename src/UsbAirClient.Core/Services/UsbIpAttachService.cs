@@ -217,11 +217,11 @@ public partial class UsbIpAttachService
         foreach (var line in output.Split('\n'))
         {
             var t = line.Trim();
-            var hdr = System.Text.RegularExpressions.Regex.Match(t, @"Port\s+(\d+):");
+            var hdr = Regex.Match(t, @"Port\s+(\d+):");
             if (hdr.Success) { currentPort = int.Parse(hdr.Groups[1].Value); continue; }
             if (currentPort >= 0)
             {
-                var vp = System.Text.RegularExpressions.Regex.Match(t, @"\(([0-9a-fA-F]{4}):([0-9a-fA-F]{4})\)");
+                var vp = VidPidFromPortRegex().Match(t);
                 if (vp.Success)
                 {
                     var vid = Convert.ToInt32(vp.Groups[1].Value, 16);

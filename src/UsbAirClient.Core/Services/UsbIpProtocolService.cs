@@ -111,7 +111,7 @@ public class UsbIpProtocolService
         var numInterfaces = buf[afterBusId + 4 + 4 + 4 + 2 + 2 + 2 + 1 + 1 + 1 + 1 + 1];
 
         // Interface descriptors: each is 4 bytes
-        var interfaceClasses = new System.Collections.Generic.List<byte>();
+        var interfaceClasses = new List<byte>();
         for (var i = 0; i < numInterfaces; i++)
         {
             var ifDesc = await ReadExactAsync(stream, 4, ct); // ifClass(1)+ifSub(1)+ifProto(1)+align(1)

@@ -298,7 +298,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>High-volume events like CLIENT_CONNECTED/CLIENT_DISCONNECTED that
     /// are kept out of telemetry.</summary>
-    private static readonly System.Collections.Generic.HashSet<string> _telemetrySuppressedEvents =
+    private static readonly HashSet<string> _telemetrySuppressedEvents =
         new(StringComparer.OrdinalIgnoreCase)
         {
             "CLIENT_CONNECTED",

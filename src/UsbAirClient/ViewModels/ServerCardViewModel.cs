@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using UsbAirClient.Helpers;
 using UsbAirClient.Models;
 using UsbAirClient.Services;
-using UsbAirClient.ViewModels;
 
 namespace UsbAirClient.ViewModels
 {
