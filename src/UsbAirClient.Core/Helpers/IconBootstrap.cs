@@ -99,8 +99,8 @@ public static class IconBootstrap
 
         // Pixel data: 32bpp BGRA, stored bottom-up (row 0 = bottom).
         int cx = size / 2, cy = size / 2;
-        int outerR = size / 2 - Math.Max(1, size / 8);
-        int innerR = outerR + Math.Max(1, size / 10);
+        int diskR = size / 2 - Math.Max(1, size / 8);
+        int edgeR = diskR + Math.Max(1, size / 10);
         for (int y = size - 1; y >= 0; y--)
         {
             for (int x = 0; x < size; x++)
@@ -109,22 +109,22 @@ public static class IconBootstrap
                 double dist = Math.Sqrt(dx * dx + dy * dy);
 
                 byte a = 0, fr = 0, fg = 0, fb = 0;
-                if (dist <= outerR)
+                if (dist <= diskR)
                 {
                     a = 255; fr = r; fg = g; fb = b;
-                    if (dist < outerR * 0.55 && dx > 0 && dy > cy * 0.3)
+                    if (dist < diskR * 0.55 && dx > 0 && dy > cy * 0.3)
                     {
-                        float t = (float)(1.0 - dist / (outerR * 0.55));
+                        float t = (float)(1.0 - dist / (diskR * 0.55));
                         a = 255;
                         fr = Lerp(r, 255, t * 0.35f);
                         fg = Lerp(g, 255, t * 0.35f);
                         fb = Lerp(b, 255, t * 0.35f);
                     }
                 }
-                else if (dist <= innerR)
+                else if (dist <= edgeR)
                 {
                     // soft edge AA
-                    float t = (float)(1.0 - ((dist - outerR) / (innerR - outerR)));
+                    float t = (float)(1.0 - ((dist - diskR) / (edgeR - diskR)));
                     a = (byte)(40 * t);
                     fr = r; fg = g; fb = b;
                 }

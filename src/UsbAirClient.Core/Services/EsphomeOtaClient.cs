@@ -73,7 +73,7 @@ namespace UsbAirClient.Services
 
             await SendAsync(stream, MagicBytes, ct);
             // Device answers OK followed by its OTA version (1 or 2).
-            var versionBuf = await ReceiveExactAsync(stream, 2, "version", 0x00, ct);
+            var versionBuf = await ReceiveExactAsync(stream, 2, "version", ResponseOk, ct);
             int otaVersion = versionBuf[1];
             if (otaVersion != OtaVersion1 && otaVersion != OtaVersion2)
             {
@@ -123,7 +123,7 @@ namespace UsbAirClient.Services
 
             if (extendedProto)
             {
-                await SendAsync(stream, new byte[] {0}, ct);
+                await SendAsync(stream, new[] {OtaTypeUpdateApp}, ct);
             }
 
             int uploadSize = uploadBytes.Length;

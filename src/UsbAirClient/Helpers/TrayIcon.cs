@@ -212,8 +212,7 @@ public sealed class TrayIconManager : IDisposable
                 _tray.SetIcon(hIcons[0]);
         }
         // Tooltip reflects the current status.
-        var tooltip = _vm.GetTrayTooltip();
-        _tray.SetTooltip(tooltip);
+        _tray.SetTooltip(_vm.GetTrayTooltip());
     }
 
     private void OnMenuCommand(int cmd)
