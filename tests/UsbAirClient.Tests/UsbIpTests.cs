@@ -62,9 +62,9 @@ public class UsbIpTests
 
         // A build that lists ports only as "<Device in Use>", one of them attached by another tool
         File.AppendAllText(Environment.GetEnvironmentVariable("USBIP_STUB_STATE")!, "3 192.0.2.1 2-1\n");
-        var port = Path.Combine(env.Dir, "usbip.exe");
-        File.WriteAllText(port, "#!/bin/sh\nawk '{printf \"Port %02d: <Device in Use>\\n\", $1}' \"$USBIP_STUB_STATE\"\n");
-        File.SetUnixFileMode(port, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var usbipExe = Path.Combine(env.Dir, "usbip.exe");
+        File.WriteAllText(usbipExe, "#!/bin/sh\nawk '{printf \"Port %02d: <Device in Use>\\n\", $1}' \"$USBIP_STUB_STATE\"\n");
+        File.SetUnixFileMode(usbipExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Assert.Equal(new Dictionary<int, string> { [2] = "1-2" }, await attach.GetAttachedPortsForServerAsync("127.0.0.1"));
     }
 
